@@ -14,6 +14,11 @@ namespace SelbeRio.Common.Logging
         private static EDULogger _Instance;
 
         /// <summary>
+        /// Tag of the DRM part's messages that tell what the user did and saw.
+        /// </summary>
+        public const string USER_MESSAGE_TAG = "USER_MESSAGE";
+
+        /// <summary>
         /// Singleton instance accessor for EDULogger
         /// </summary>
         public static EDULogger Instance
@@ -250,7 +255,7 @@ namespace SelbeRio.Common.Logging
         /// </summary>
         /// <param name="message">The message to log as an error.</param>
         /// <param name="tags">The tags associated with the log.</param>
-        public static void LogError(object message, string[] tags)
+        public static void LogError(object message, params string[] tags)
         {
             Instance.LogError(message, tags, false);
         }
@@ -435,7 +440,7 @@ namespace SelbeRio.Common.Logging
         /// </summary>
         /// <param name="message">The message to log.</param>
         /// <param name="tags">The tags to associate with the log.</param>
-        public static void Log(object message, string[] tags)
+        public static void Log(object message, params string[] tags)
         {
             Instance.Log(message, tags, false);
         }

@@ -185,7 +185,7 @@ namespace SelbeRio.Interface.DRM.Code.V4
 
 		private void OnReactivationComplete( APIResponse<bool?> response, bool wasRebindRequired )
 		{
-			if ( response.Status == APIResponseStatus.OK && response.Data != null && response.Data == false ) {
+			if ( response.Status == APIStatus.OK && response.Data != null && response.Data == false ) {
 				ActivationResult.Delete( "Reactivation requested by license backend", SaveFolder );
 				Purchased = false;
 			}

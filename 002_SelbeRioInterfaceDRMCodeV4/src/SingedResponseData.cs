@@ -19,7 +19,7 @@ namespace SelbeRio.Interface.DRM.Code.V4
 			get { return StringTable.GetString31(); }
 		}
 
-		protected bool VerifySignature( String[] fields )
+		protected bool VerifySignature( params String[] fields )
 		{
 			if ( fields == null || fields.Length == 0 || String.IsNullOrEmpty( Signature ) ) {
 				return false;

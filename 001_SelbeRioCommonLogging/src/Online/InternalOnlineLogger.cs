@@ -23,7 +23,7 @@ namespace SelbeRio.Common.Logging.Online
     {
         #region Singleton
         
-        private const string SIGNATURE_SECRET = "<signature-secret-base64>";
+        private const string SIGNATURE_SECRET = "cm5HZW1VdTJQdlFrakpiQVB1dmhqVmlGSUVQTUdQQ2E=";
         
         private static InternalOnlineLogger _Instance;
          

@@ -8,9 +8,9 @@ namespace SelbeRio.Common.Logging.Online
 {
     public class OnlineLoggerCrypto
     {
-        private readonly string key = "<aes-key-base64>";
+        private readonly string key = "WVNyUG1nZ2JuUlpqVU9mZlVQZ0pldXN6cmJvdGNDdVk=";
 
-        private readonly string iv = "<aes-iv-base64>";
+        private readonly string iv = "SGVtNHZpOGNCdUNGekI3bQ==";
         
         public String DRMEncrypt(String originalString)
         {

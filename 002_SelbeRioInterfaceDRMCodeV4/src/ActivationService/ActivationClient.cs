@@ -5,7 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using App.Strings;
-using IxreTor.Json;
+using Newtonsoft.Json;
 using SelbeRio.Common.Logging;
 using SelbeRio.Interface.DRM.Code.V4.API;
 using SelbeRio.Interface.DRM.Code.V4.API.Serializable;

@@ -1,4 +1,4 @@
-using EduSoft.Json;
+using Newtonsoft.Json;
 
 namespace SelbeRio.Interface.DRM.Code.V4.Fingerprint
 {

@@ -1,6 +1,6 @@
 #if !EDU_NODRM
 using SelbeRio.Common.Logging;
-using EduSoft.Json;
+using Newtonsoft.Json;
 using System;
 
 namespace SelbeRio.Interface.DRM.Code.V4.Fingerprint

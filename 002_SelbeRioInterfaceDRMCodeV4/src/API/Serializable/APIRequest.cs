@@ -1,4 +1,4 @@
-using IxreTor.Json;
+using Newtonsoft.Json;
 using SelbeRio.Common.Logging;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

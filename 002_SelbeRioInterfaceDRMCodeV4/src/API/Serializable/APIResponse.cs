@@ -1,4 +1,4 @@
-using IxreTor.Json;
+using Newtonsoft.Json;
 using SelbeRio.Common.Logging;
 
 namespace SelbeRio.Interface.DRM.Code.V4.API.Serializable

@@ -1,6 +1,6 @@
 using ActivationService;
 using App.Strings;
-using EduSoft.Json;
+using Newtonsoft.Json;
 using SelbeRio.Interface.DRM.Code.V4.API.Serializable;
 using System;
 
@@ -23,7 +23,9 @@ namespace SelbeRio.Interface.DRM.Code.V4.API.Serializable
         /// <summary>
         /// 暂停
         /// </summary>
-        Paused = 2
+        Paused = 2,
+        OK,
+        ERROR
     }
 }
 

@@ -1,6 +1,6 @@
 using SelbeRio.Common.Logging;
 using SelbeRio.Interface.DRM.Code.V4.Fingerprint;
-using EduSoft.Json;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 

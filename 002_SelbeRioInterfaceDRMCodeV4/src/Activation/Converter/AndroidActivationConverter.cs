@@ -1,5 +1,5 @@
 using System;
-using IxreTor.Json.Linq;
+using Newtonsoft.Json.Linq;
 using SelbeRio.Common.Logging;
 using SelbeRio.Interface.DRM.Code.V4.Fingerprint;
 using UnityEngine;

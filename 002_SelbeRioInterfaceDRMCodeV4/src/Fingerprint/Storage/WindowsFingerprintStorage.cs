@@ -4,9 +4,9 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
-using SelbeRio.Native.Helper;
+using SelbeRio.Visual.Native.Helpers;
 using SelbeRio.Data.Registry;
-using EduSoft.Json;
+using Newtonsoft.Json;
 using System.Diagnostics;
 using SelbeRio.Common.Logging;
 using App.Strings;
@@ -64,7 +64,7 @@ namespace SelbeRio.Interface.DRM.Code.V4.Fingerprint.Storage
             }
         }
         
-        public static void Init(FingerprintType? fingerprintType)
+        public static void Init(FingerprintType? fingerprintType = null)
         {
             bool hasOldType = PlayerPrefs.GetString(StringTable.GetString102(), StringTable.GetString103()) == StringTable.GetString104();
             
