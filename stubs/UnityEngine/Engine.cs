@@ -162,7 +162,16 @@ namespace UnityEngine
 			Waiting = null;
 			while ( Routines.Count > 0 ) {
 				var routine = Routines.Peek();
-				if ( !routine.MoveNext() ) {
+				bool more;
+				try {
+					more = routine.MoveNext();
+				} catch ( Exception e ) {
+					// As Unity: the exception is logged and ends this coroutine only.
+					Routines.Clear();
+					Debug.LogException( e );
+					return;
+				}
+				if ( !more ) {
 					Routines.Pop();
 					continue;
 				}
