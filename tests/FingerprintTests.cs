@@ -50,7 +50,7 @@ public class FingerprintEnvironment : IDisposable
 			File.Copy( file, Path.Combine( HealFolder, Path.GetFileName( file ) ), true );
 	}
 
-	public void Dispose()
+	public virtual void Dispose()
 	{
 		File.Delete( PrimaryKey );
 		File.Delete( FallbackKey );

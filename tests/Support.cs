@@ -80,8 +80,9 @@ public static class Support
 				.GetField( "msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic );
 			new Thread( () => {
 				var answered = new HashSet<Form>();
-				while ( !Stop ) {
+				while ( true ) {
 					Thread.Sleep( 100 );
+					if ( Stop ) return;
 					Form[] forms;
 					try {
 						forms = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToArray();
