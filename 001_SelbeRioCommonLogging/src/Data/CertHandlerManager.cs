@@ -1,4 +1,4 @@
-using System;
+using System.Security.Cryptography.X509Certificates;
 using UnityEngine.Networking;
 
 namespace SelbeRio.Data.CertHandler
@@ -14,7 +14,7 @@ namespace SelbeRio.Data.CertHandler
         }
 
         /// <summary>
-        /// Accepts a certificate that parses and is within its validity dates.
+        /// Accepts a certificate whose chain the system trusts.
         /// </summary>
         private class ValidCertificateHandler : CertificateHandler
         {
@@ -22,8 +22,7 @@ namespace SelbeRio.Data.CertHandler
             {
                 try
                 {
-                    var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateData);
-                    return certificate.NotBefore <= DateTime.Now && DateTime.Now <= certificate.NotAfter;
+                    return new X509Chain().Build(new X509Certificate2(certificateData));
                 }
                 catch
                 {
