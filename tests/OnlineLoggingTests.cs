@@ -22,6 +22,11 @@ public class OnlineLoggingTests
 		}
 	}
 
+	private static System.Collections.IList Unsent( InternalOnlineLogger logger )
+	{
+		return (System.Collections.IList)typeof( InternalOnlineLogger ).GetField( "Unsent", BindingFlags.Instance | BindingFlags.NonPublic ).GetValue( logger );
+	}
+
 	private static void StartOnlineLogging()
 	{
 		Support.StartServers();
@@ -82,7 +87,7 @@ public class OnlineLoggingTests
 	}
 
 	[Fact]
-	public void TheDisableFlagStopsSendingButTheLoggingIdIsKept()
+	public void WithoutSendingNothingIsQueuedAndTheLoggingIdIsKept()
 	{
 		StartOnlineLogging();
 		string flag = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.ApplicationData ), "EDU_DISABLE_LOGGING" );
@@ -102,8 +107,23 @@ public class OnlineLoggingTests
 			Support.Call( first, "WriteLog", marker, new[] { "DRM" }, InternalOnlineLogger.LogLevel.INFO, "" );
 			Support.RunFramesUntil( () => false, 2.5 );
 			Assert.Empty( Received( marker ) );
+			Assert.Empty( Unsent( first ) );
 		} finally {
 			File.Delete( flag );
+		}
+
+		// A failed server check drops what was queued while it ran, and nothing is queued after it.
+		Environment.SetEnvironmentVariable( "UNITY_HOST_MAP", "logs.example=http://127.0.0.1:" + Support.CLOSED_PORT );
+		try {
+			var refused = new GameObject( "refused" ).AddComponent<InternalOnlineLogger>();
+			Support.Call( refused, "WriteLog", marker, new[] { "DRM" }, InternalOnlineLogger.LogLevel.INFO, "" );
+			Assert.Single( Unsent( refused ) );
+			Support.CaptureConsole( () => Support.RunFramesUntil( () => false, 2 ) );
+			Assert.Empty( Unsent( refused ) );
+			Support.Call( refused, "WriteLog", marker, new[] { "DRM" }, InternalOnlineLogger.LogLevel.INFO, "" );
+			Assert.Empty( Unsent( refused ) );
+		} finally {
+			Support.MapLicenceTo( Support.LICENCE_PORT );
 		}
 	}
 }

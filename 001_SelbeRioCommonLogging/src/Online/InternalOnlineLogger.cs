@@ -121,7 +121,7 @@ namespace SelbeRio.Common.Logging.Online
         /// The logging ID is read from, or first created in, the current user's registry, so it
         /// stays the same across runs. If the registry access throws, sending never starts. If the
         /// disable flag file exists in the application data folder, sending never starts either.
-        /// Either way WriteLog still queues entries in Unsent.
+        /// Either way WriteLog queues nothing in Unsent.
         /// </summary>
         private void Awake()
         {
@@ -149,9 +149,11 @@ namespace SelbeRio.Common.Logging.Online
             string disableFlagPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EDU_DISABLE_LOGGING");
             if (System.IO.File.Exists(disableFlagPath))
             {
+                this.SendingOff = true;
                 return;
             }
 
+            this.SendingOff = !success;
             if (success)
             {
                 StartCoroutine(this.CheckCanSend());
@@ -162,9 +164,15 @@ namespace SelbeRio.Common.Logging.Online
         private bool CanSend = false;
 
         /// <summary>
+        /// Set when sending will not start this session, since nothing would ever drain the queue.
+        /// After Awake it changes only under the lock of Unsent.
+        /// </summary>
+        private bool SendingOff;
+
+        /// <summary>
         /// Sending is enabled only when the server answers the check with "1", ignoring surrounding
         /// whitespace. The check runs once per session; any other answer or a failed request leaves
-        /// it off until restart.
+        /// it off until restart, and drops what was queued meanwhile.
         /// </summary>
         private IEnumerator CheckCanSend()
         {
@@ -179,6 +187,11 @@ namespace SelbeRio.Common.Logging.Online
             }
             if (!this.CanSend) {
                 Debug.Log("Online logging is disabled");
+                lock (Unsent)
+                {
+                    this.SendingOff = true;
+                    Unsent.Clear();
+                }
             }            
         }
         
@@ -263,7 +276,10 @@ namespace SelbeRio.Common.Logging.Online
             };
 
             lock (Unsent) {
-                Unsent.Add(logData);
+                if (!this.SendingOff)
+                {
+                    Unsent.Add(logData);
+                }
             }
         }
         
