@@ -79,7 +79,7 @@ namespace SelbeRio.Common.Logging.Online
             public int PID;
             public int timestamp;
             public string NOnce;
-            public readonly string Version;
+            public string Version;
             
             public LogData()
             {
@@ -193,6 +193,7 @@ namespace SelbeRio.Common.Logging.Online
                     Unsent.Clear();
                 }
             }            
+            www.Dispose();
         }
         
         private bool IsQuitting;
