@@ -237,6 +237,7 @@ namespace ActivationService
                 callback(errResponse, true);                
             }
 
+            webRequest.Dispose();
         }
         
         private IEnumerator CallDecryptedWebRequest<T1>(string relativePath, int timeoutSeconds, ResponseCallback<T1> callback)
