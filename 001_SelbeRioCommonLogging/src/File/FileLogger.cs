@@ -72,9 +72,10 @@ namespace SelbeRio.Common.Logging.File
         private bool ProcessNewWriter<T>(T writer)
             where T : LogFileWriter
         {
-            if (writer.HandledTags == null)
+            if (writer.HandledTags == null || writer.HandledTags.Count == 0)
             {
-                Debug.LogWarning("Custom file writers must have non null HandledTags");
+                Debug.LogWarning("Custom file writers must have non empty HandledTags");
+                writer.Dispose();
                 return false;
             }
 
