@@ -68,7 +68,7 @@ namespace SelbeRio.Common.Logging
                 return;
             }
 
-            Instance.Loggers.Add(logger);
+            Instance.Loggers = new List<AbstractLogger>(Instance.Loggers) { logger };
         }
 
         /// <summary>
@@ -84,9 +84,13 @@ namespace SelbeRio.Common.Logging
             where ParamType : class
             where WriterType : LogFileWriter
         {
-            // When RegisterWriter returns false, the file logger is registered with EDULogger. If
-            // it is still registered from Init, this only logs the "already registered" error.
+            // When RegisterWriter returns true, the file logger is registered with EDULogger again
+            // if it was removed; a false result logs an error, as the overload below does.
             if (!Instance.FileLogger.RegisterWriter<ParamType, WriterType>(param, factoryMethod))
+            {
+                Debug.LogError("File writer not registered");
+            }
+            else if (!Instance.Loggers.Contains(Instance.FileLogger))
             {
                 RegisterLogger(Instance.FileLogger);
             }
@@ -100,8 +104,8 @@ namespace SelbeRio.Common.Logging
         /// <typeparam name="T">The type of file writer to create using it's default constructor.</typeparam>
         public static void RegisterFileWriter<T>() where T : LogFileWriter, new()
         {
-            // Unlike the overload above, a false result here only logs an error and registers
-            // nothing.
+            // Unlike the overload above, a true result here does not register the file logger
+            // again; a false result only logs an error.
             if (!Instance.FileLogger.RegisterWriter<T>())
             {
                 Debug.LogError("File writer not registered");
@@ -147,7 +151,9 @@ namespace SelbeRio.Common.Logging
 
             if (Instance.Loggers.Contains(logger))
             {
-                Instance.Loggers.Remove(logger);
+                var loggers = new List<AbstractLogger>(Instance.Loggers);
+                loggers.Remove(logger);
+                Instance.Loggers = loggers;
                 return;
             }
 
@@ -165,8 +171,7 @@ namespace SelbeRio.Common.Logging
                 Debug.LogWarning("Removing default logger");
             }
             
-            // Matches are collected first and removed afterwards, because removing from Loggers
-            // inside the foreach would throw InvalidOperationException.
+            // Matches are collected first and removed afterwards, each through RemoveLogger.
             List<AbstractLogger> loggersToRemove = new List<AbstractLogger>();
             foreach(var log in Instance.Loggers) 
              if(log is T)
@@ -178,8 +183,9 @@ namespace SelbeRio.Common.Logging
              }
         }
 
-        // Supports adding new loggers at runtime
-        private readonly List<AbstractLogger> Loggers = new List<AbstractLogger>();
+        // Supports adding new loggers at runtime. Register and remove put a new list in place
+        // rather than change this one, so a log on another thread enumerates a list no one changes.
+        private List<AbstractLogger> Loggers = new List<AbstractLogger>();
 
         private EDULogger()
         {
@@ -480,8 +486,7 @@ namespace SelbeRio.Common.Logging
         /// <summary>
         /// Each logger is asked CanHandle first and called only on true, in registration order. An
         /// exception thrown by one logger stops the loggers after it. A logger that registers or
-        /// removes loggers from inside its Log call modifies Loggers during this foreach, which
-        /// throws.
+        /// removes loggers from inside its Log call changes only the loggers of later logs.
         /// </summary>
         private void Log(object message, Object context, string[] tags, bool isCapture)
         {
