@@ -43,7 +43,7 @@ public class OnlineLoggingTests
 		EDULogger.RegisterLogger( logger );
 		string marker = Guid.NewGuid().ToString();
 		try {
-			// One log a batch: the batch is sent URL-escaped, and Uri.EscapeDataString refuses long strings.
+			// Each log is waited for before the next is sent.
 			void Send( Action log, string name )
 			{
 				Support.CaptureConsole( log );
@@ -58,6 +58,12 @@ public class OnlineLoggingTests
 				EDULogger.LogError( marker + " untagged" );
 				EDULogger.LogException( new Exception( marker + " exception" ), "DRM" );
 			}, "exception" );
+			// A batch far longer than Uri.EscapeDataString takes in one piece.
+			string bulk = Guid.NewGuid().ToString();
+			Support.CaptureConsole( () => {
+				for ( int i = 0; i < 40; i++ ) EDULogger.Log( bulk + new string( 'x', 2000 ), "DRM" );
+			} );
+			Assert.True( Support.RunFramesUntil( () => Received( bulk ).Length == 40 ) );
 		} finally {
 			EDULogger.RemoveLogger( logger );
 		}

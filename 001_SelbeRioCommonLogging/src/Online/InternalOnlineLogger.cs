@@ -241,7 +241,14 @@ namespace SelbeRio.Common.Logging.Online
                 json = this.Crypto.DRMEncrypt(json);
                 
                 var hmac = this.Crypto.SignActivation(json, SIGNATURE_SECRET);
-                var final = Uri.EscapeDataString(json)+";"+hmac;
+                // Uri.EscapeDataString refuses long strings. The Base64 text is plain ASCII, so
+                // escaping it a piece at a time gives the same text.
+                var escaped = new StringBuilder();
+                for (int i = 0; i < json.Length; i += 30000)
+                {
+                    escaped.Append(Uri.EscapeDataString(json.Substring(i, Math.Min(30000, json.Length - i))));
+                }
+                var final = escaped+";"+hmac;
                 
                 using (UnityWebRequest request = new UnityWebRequest("https://api.logs.example/Logging/WriteLog", "POST")){
                     CertHandlerManager.ApplyCertHandler(request);
