@@ -150,7 +150,6 @@ namespace SelbeRio.Common.Logging.File
                 return;
             }
 
-            var tags = "";
             var trace = Environment.StackTrace;
             var split = trace.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
             var lines = new List<string>(split.Length);
@@ -167,12 +166,12 @@ namespace SelbeRio.Common.Logging.File
                 lines.Add(line);
             }
 
-            tags = string.Join("\n", lines);
+            var callerStack = string.Join("\n", lines);
 
             var timeNow = DateTime.Now.ToString("HH-mm-ss");
             var timeTag = $"[{timeNow}]";
 
-            string content = timeTag + text + '\n' + tags + '\n';
+            string content = timeTag + text + '\n' + callerStack + '\n';
             try
             {
                 lock (_WriteLock)

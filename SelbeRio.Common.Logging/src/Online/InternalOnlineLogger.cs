@@ -126,17 +126,17 @@ namespace SelbeRio.Common.Logging.Online
         private void Awake()
         {
             var success = false;
-            RegistryHelper rh = new RegistryHelper();
+            RegistryHelper registry = new RegistryHelper();
             try
             {
-                if (rh.ExistsWithNonEmptyValue(RegistryHive.CurrentUser, LoggingIDRegPath, "LoggingID"))
+                if (registry.ExistsWithNonEmptyValue(RegistryHive.CurrentUser, LoggingIDRegPath, "LoggingID"))
                 {
-                    this.UUID = rh.ReadString(RegistryHive.CurrentUser, this.LoggingIDRegPath, "LoggingID");
+                    this.UUID = registry.ReadString(RegistryHive.CurrentUser, this.LoggingIDRegPath, "LoggingID");
                 }
                 else
                 {
                     this.UUID = System.Guid.NewGuid().ToString();
-                    rh.WriteString(RegistryHive.CurrentUser, this.LoggingIDRegPath, "LoggingID", this.UUID);
+                    registry.WriteString(RegistryHive.CurrentUser, this.LoggingIDRegPath, "LoggingID", this.UUID);
                 }
                     
                 success = true;

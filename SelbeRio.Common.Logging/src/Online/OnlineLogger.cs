@@ -30,7 +30,7 @@ namespace SelbeRio.Common.Logging.Online
         // This also makes sure that if we are trying to log to the internal online logger
         // but we haven't properly initialized it yet, it will not try, since after calling init
         // it will replace the handled tags with en empty array
-        public OnlineLogger() : base(new[]{"DRM", "SAVE_FILE"})
+        public OnlineLogger() : base(new[]{CommonTags.DRM, CommonTags.FILE_TAG})
         {
             this.CheckinInit(false);
         }
@@ -47,7 +47,7 @@ namespace SelbeRio.Common.Logging.Online
             var logLevel = InternalOnlineLogger.LogLevel.ERROR;
             // tags is non-null here when called through EDULogger, since CanHandle refuses null
             // tags. "CRITICAL" only raises the level; it is sent only alongside a handled tag.
-            if (Array.IndexOf(tags, "CRITICAL") != -1)
+            if (Array.IndexOf(tags, CommonTags.CRITICAL) != -1)
             {
                 logLevel = InternalOnlineLogger.LogLevel.CRITICAL;
             }
@@ -63,7 +63,7 @@ namespace SelbeRio.Common.Logging.Online
             }
             
             var logLevel = InternalOnlineLogger.LogLevel.ERROR;
-            if (Array.IndexOf(tags, "CRITICAL") != -1)
+            if (Array.IndexOf(tags, CommonTags.CRITICAL) != -1)
             {
                 logLevel = InternalOnlineLogger.LogLevel.CRITICAL;
             }
@@ -78,7 +78,7 @@ namespace SelbeRio.Common.Logging.Online
             }
             
             var logLevel = InternalOnlineLogger.LogLevel.ERROR;
-            if (Array.IndexOf(tags, "CRITICAL") != -1)
+            if (Array.IndexOf(tags, CommonTags.CRITICAL) != -1)
             {
                 logLevel = InternalOnlineLogger.LogLevel.CRITICAL;
             }
@@ -96,7 +96,7 @@ namespace SelbeRio.Common.Logging.Online
             }
             
             var logLevel = InternalOnlineLogger.LogLevel.ERROR;
-            if (Array.IndexOf(tags, "CRITICAL") != -1)
+            if (Array.IndexOf(tags, CommonTags.CRITICAL) != -1)
             {
                 logLevel = InternalOnlineLogger.LogLevel.CRITICAL;
             }
